@@ -1,0 +1,156 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Presenters;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Shapes;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
+
+namespace DiskCleaner;
+
+public partial class App : Application
+{
+    /// <summary>
+    /// Alpha is zero, but unlike a null background it still receives pointer input.
+    /// </summary>
+    private static readonly IBrush TransparentWhite = new ImmutableSolidColorBrush(0x00FFFFFFu);
+
+    /// <summary>Border "Bd" holding content centred in both directions.</summary>
+    private static IControlTemplate CreateCenteredContentTemplate() =>
+        new FuncControlTemplate((_, scope) =>
+        {
+            var border = new Border { Name = "Bd" };
+            scope.Register("Bd", border);
+            border.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
+
+            var presenter = new ContentPresenter();
+            border.Child = presenter;
+            presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
+            presenter.Bind(ContentPresenter.ForegroundProperty, new TemplateBinding(TemplatedControl.ForegroundProperty));
+            presenter.HorizontalAlignment = HorizontalAlignment.Center;
+            presenter.VerticalAlignment = VerticalAlignment.Center;
+            return border;
+        });
+
+    /// <summary>Rounded, left-aligned item with a transparent background.</summary>
+    private static IControlTemplate CreateItemTemplate() =>
+        new FuncControlTemplate((_, scope) =>
+        {
+            var border = new Border
+            {
+                Name = "Bd",
+                Background = TransparentWhite,
+                CornerRadius = new CornerRadius(8),
+                Margin = new Thickness(10, 2, 10, 2),
+            };
+            scope.Register("Bd", border);
+
+            var presenter = new ContentPresenter();
+            border.Child = presenter;
+            presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
+            presenter.Bind(ContentPresenter.ForegroundProperty, new TemplateBinding(TemplatedControl.ForegroundProperty));
+            presenter.VerticalAlignment = VerticalAlignment.Center;
+            presenter.HorizontalAlignment = HorizontalAlignment.Left;
+            presenter.Padding = new Thickness(12, 0, 0, 0);
+            return border;
+        });
+
+    /// <summary>Rounded drop-down selector with an arrow and a shadowed popup list.</summary>
+    private IControlTemplate CreateComboBoxTemplate() =>
+        new FuncControlTemplate((_, scope) =>
+        {
+            var root = new Grid();
+
+            var toggle = new ToggleButton { Name = "toggle" };
+            root.Children.Add(toggle);
+            scope.Register("toggle", toggle);
+            // Two-way, like the popup's binding, so closing the popup by clicking outside also
+            // unchecks the toggle.
+            toggle.Bind(ToggleButton.IsCheckedProperty, new TemplateBinding(ComboBox.IsDropDownOpenProperty) { Mode = BindingMode.TwoWay });
+            // Keeps keyboard focus on the ComboBox itself rather than on the inner toggle.
+            toggle.Focusable = false;
+            // Opens the list on press rather than on release.
+            toggle.ClickMode = ClickMode.Press;
+            // A bare panel with a transparent brush fills the whole cell and stays hit-testable,
+            // so any press on the selector reaches the toggle.
+            toggle.Template = new FuncControlTemplate((_, _) => new Panel { Background = TransparentWhite });
+
+            var border = new Border { Name = "Bd" };
+            root.Children.Add(border);
+            scope.Register("Bd", border);
+            border.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
+            border.Bind(Border.BorderBrushProperty, new TemplateBinding(TemplatedControl.BorderBrushProperty));
+            border.BorderThickness = new Thickness(1);
+            border.CornerRadius = new CornerRadius(8);
+            // Hit testing is off so pointer presses fall through to the toggle underneath, which
+            // was added first and therefore sits below this border.
+            border.IsHitTestVisible = false;
+
+            var content = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
+            border.Child = content;
+
+            var presenter = new ContentPresenter();
+            content.Children.Add(presenter);
+            presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ComboBox.SelectionBoxItemProperty));
+            presenter.Bind(ContentPresenter.ContentTemplateProperty, new TemplateBinding(ComboBox.SelectionBoxItemTemplateProperty));
+            presenter.Bind(Layoutable.MarginProperty, new TemplateBinding(TemplatedControl.PaddingProperty));
+            presenter.VerticalAlignment = VerticalAlignment.Center;
+            presenter.HorizontalAlignment = HorizontalAlignment.Left;
+            presenter.Bind(ContentPresenter.ForegroundProperty, new TemplateBinding(TemplatedControl.ForegroundProperty));
+
+            // The chevron is 8 by 5 units, unscaled inside a 16 by 16 box.
+            var arrow = new Path
+            {
+                Data = Geometry.Parse("M 0 1.5 L 4 6.5 L 8 1.5"),
+                Stroke = this.FindResource("Brush.TextSecondary") as IBrush,
+                StrokeThickness = 1.5,
+                Stretch = Stretch.None,
+                Width = 16,
+                Height = 16,
+                Margin = new Thickness(0, 0, 10, 0),
+                HorizontalAlignment = HorizontalAlignment.Center,
+                VerticalAlignment = VerticalAlignment.Center,
+                IsHitTestVisible = false,
+            };
+            Grid.SetColumn(arrow, 1);
+            content.Children.Add(arrow);
+
+            // PART_ names are what ComboBox looks up in the registered scope; renaming them breaks
+            // the drop-down.
+            var popup = new Popup { Name = "PART_Popup" };
+            root.Children.Add(popup);
+            scope.Register("PART_Popup", popup);
+            popup.Placement = PlacementMode.Bottom;
+            popup.Bind(Popup.IsOpenProperty, new TemplateBinding(ComboBox.IsDropDownOpenProperty) { Mode = BindingMode.TwoWay });
+            // Tracks the ComboBox's laid-out width so the list is exactly as wide as the selector.
+            popup.Bind(Layoutable.WidthProperty, new Binding("Bounds.Width")
+            {
+                RelativeSource = new RelativeSource(RelativeSourceMode.TemplatedParent),
+            });
+
+            var popupBorder = new Border
+            {
+                Background = new ImmutableSolidColorBrush(0xFFFFFFFFu),
+                BorderBrush = this.FindResource("Brush.CardBorder") as IBrush,
+                BorderThickness = new Thickness(1),
+                CornerRadius = new CornerRadius(8),
+                Margin = new Thickness(0, 4, 0, 0),
+                Padding = new Thickness(4),
+                BoxShadow = BoxShadows.Parse("0 2 10 0 #141E4FD6"),
+            };
+            popup.Child = popupBorder;
+
+            // Lists taller than 280 scroll instead of growing the popup.
+            var scrollViewer = new ScrollViewer { MaxHeight = 280 };
+            popupBorder.Child = scrollViewer;
+
+            var itemsPresenter = new ItemsPresenter { Name = "PART_ItemsPresenter" };
+            scrollViewer.Content = itemsPresenter;
+            scope.Register("PART_ItemsPresenter", itemsPresenter);
+
+            return root;
+        });
+}
