@@ -16,6 +16,8 @@ public enum ScanStatus
     Scanned,
     Error,
     RequiresAdmin,
+    /// <summary>No target of the category exists on this machine.</summary>
+    Missing,
 }
 
 public enum TargetMode

@@ -222,7 +222,7 @@ internal static class NativeMethods
     #region 回收站 / 资源管理器 / 设置
 
     /// <summary>回收站路径（Linux 按 freedesktop trash 规范；macOS 为 ~/.Trash）。</summary>
-    private static string TrashDir => OperatingSystem.IsLinux()
+    internal static string TrashDir => OperatingSystem.IsLinux()
         ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share", "Trash")
         : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".Trash");
 
