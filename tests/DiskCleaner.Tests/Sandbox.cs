@@ -21,7 +21,7 @@ internal static class Sandbox
     {
         Root = Directory.CreateTempSubdirectory("diskcleaner-tests-").FullName;
         Directory.CreateDirectory(Temp);
-        Directory.CreateDirectory(Config);
+        Directory.CreateDirectory(Home);
         Environment.SetEnvironmentVariable("HOME", Home);
         Environment.SetEnvironmentVariable("TMPDIR", Temp);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Config);
