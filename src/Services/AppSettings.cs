@@ -27,7 +27,7 @@ public sealed class DirSnapshot
 public sealed class AppSettings
 {
     private static string SettingsDir =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DiskCleaner");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "DiskCleaner");
     private static string SettingsFile => Path.Combine(SettingsDir, "settings.json");
 
     /// <summary>是否将文件移入回收站(可恢复)。默认 true。</summary>
