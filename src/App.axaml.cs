@@ -13,7 +13,11 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
+using Avalonia.Styling;
 using Avalonia.Threading;
+
+using DiskCleaner.ViewModels;
+using DiskCleaner.Views;
 
 namespace DiskCleaner;
 
@@ -38,7 +42,7 @@ public partial class App : Application
         // The ProgressBar looks up its template parts by these PART_ names, so renaming one breaks
         // the fill or the animation.
         scope.Register("PART_Track", track);
-        track.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
+        track.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty), BindingPriority.Template);
 
         Border indicator = new Border
         {
@@ -49,7 +53,7 @@ public partial class App : Application
         };
         root.Children.Add(indicator);
         scope.Register("PART_Indicator", indicator);
-        indicator.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.ForegroundProperty));
+        indicator.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.ForegroundProperty), BindingPriority.Template);
 
         Border scrollBlock = new Border
         {
@@ -63,7 +67,7 @@ public partial class App : Application
         };
         root.Children.Add(scrollBlock);
         scope.Register("PART_ScrollBlock", scrollBlock);
-        scrollBlock.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.ForegroundProperty));
+        scrollBlock.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.ForegroundProperty), BindingPriority.Template);
 
         return root;
     });
@@ -83,12 +87,12 @@ public partial class App : Application
             CornerRadius = new CornerRadius(6)
         };
         scope.Register("Bd", bd);
-        bd.Bind(Decorator.PaddingProperty, new TemplateBinding(TemplatedControl.PaddingProperty));
+        bd.Bind(Decorator.PaddingProperty, new TemplateBinding(TemplatedControl.PaddingProperty), BindingPriority.Template);
 
         ContentPresenter presenter = new ContentPresenter();
         bd.Child = presenter;
-        presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
-        presenter.Bind(ContentPresenter.ForegroundProperty, new TemplateBinding(TemplatedControl.ForegroundProperty));
+        presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty), BindingPriority.Template);
+        presenter.Bind(ContentPresenter.ForegroundProperty, new TemplateBinding(TemplatedControl.ForegroundProperty), BindingPriority.Template);
 
         return bd;
     });
@@ -96,7 +100,25 @@ public partial class App : Application
     public override void Initialize()
     {
         AvaloniaXamlLoader.Load(this);
+
+        // The code-built templates look up brushes from App.axaml, so they are applied only after
+        // it has loaded.
+        Styles.Add(TemplateStyle(x => x.OfType<ComboBox>().Class("MacCombo"), CreateComboBoxTemplate()));
+        Styles.Add(TemplateStyle(x => x.OfType<RadioButton>().Class("NavItem"), CreateItemTemplate()));
+        foreach (string cls in new[] { "PrimaryButton", "GhostButton", "DangerButton" })
+            Styles.Add(TemplateStyle(x => x.OfType<Button>().Class(cls), CreateCenteredContentTemplate()));
     }
+
+    public override void OnFrameworkInitializationCompleted()
+    {
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+            desktop.MainWindow = new MainWindow { DataContext = new MainViewModel() };
+
+        base.OnFrameworkInitializationCompleted();
+    }
+
+    private static Style TemplateStyle(Func<Selector?, Selector> selector, IControlTemplate template) =>
+        new(selector) { Setters = { new Setter(TemplatedControl.TemplateProperty, template) } };
 
     private static FuncControlTemplate CreateThumbTemplate(string brushKey)
     {
@@ -121,12 +143,12 @@ public partial class App : Application
         {
             var border = new Border { Name = "Bd" };
             scope.Register("Bd", border);
-            border.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
+            border.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty), BindingPriority.Template);
 
             var presenter = new ContentPresenter();
             border.Child = presenter;
-            presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
-            presenter.Bind(ContentPresenter.ForegroundProperty, new TemplateBinding(TemplatedControl.ForegroundProperty));
+            presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty), BindingPriority.Template);
+            presenter.Bind(ContentPresenter.ForegroundProperty, new TemplateBinding(TemplatedControl.ForegroundProperty), BindingPriority.Template);
             presenter.HorizontalAlignment = HorizontalAlignment.Center;
             presenter.VerticalAlignment = VerticalAlignment.Center;
             return border;
@@ -147,8 +169,8 @@ public partial class App : Application
 
             var presenter = new ContentPresenter();
             border.Child = presenter;
-            presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
-            presenter.Bind(ContentPresenter.ForegroundProperty, new TemplateBinding(TemplatedControl.ForegroundProperty));
+            presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty), BindingPriority.Template);
+            presenter.Bind(ContentPresenter.ForegroundProperty, new TemplateBinding(TemplatedControl.ForegroundProperty), BindingPriority.Template);
             presenter.VerticalAlignment = VerticalAlignment.Center;
             presenter.HorizontalAlignment = HorizontalAlignment.Left;
             presenter.Padding = new Thickness(12, 0, 0, 0);
@@ -166,7 +188,7 @@ public partial class App : Application
             scope.Register("toggle", toggle);
             // Two-way, like the popup's binding, so closing the popup by clicking outside also
             // unchecks the toggle.
-            toggle.Bind(ToggleButton.IsCheckedProperty, new TemplateBinding(ComboBox.IsDropDownOpenProperty) { Mode = BindingMode.TwoWay });
+            toggle.Bind(ToggleButton.IsCheckedProperty, new TemplateBinding(ComboBox.IsDropDownOpenProperty) { Mode = BindingMode.TwoWay }, BindingPriority.Template);
             // Keeps keyboard focus on the ComboBox itself rather than on the inner toggle.
             toggle.Focusable = false;
             // Opens the list on press rather than on release.
@@ -178,8 +200,8 @@ public partial class App : Application
             var border = new Border { Name = "Bd" };
             root.Children.Add(border);
             scope.Register("Bd", border);
-            border.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
-            border.Bind(Border.BorderBrushProperty, new TemplateBinding(TemplatedControl.BorderBrushProperty));
+            border.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty), BindingPriority.Template);
+            border.Bind(Border.BorderBrushProperty, new TemplateBinding(TemplatedControl.BorderBrushProperty), BindingPriority.Template);
             border.BorderThickness = new Thickness(1);
             border.CornerRadius = new CornerRadius(8);
             // Hit testing is off so pointer presses fall through to the toggle underneath, which
@@ -191,12 +213,12 @@ public partial class App : Application
 
             var presenter = new ContentPresenter();
             content.Children.Add(presenter);
-            presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ComboBox.SelectionBoxItemProperty));
-            presenter.Bind(ContentPresenter.ContentTemplateProperty, new TemplateBinding(ComboBox.SelectionBoxItemTemplateProperty));
-            presenter.Bind(Layoutable.MarginProperty, new TemplateBinding(TemplatedControl.PaddingProperty));
+            presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ComboBox.SelectionBoxItemProperty), BindingPriority.Template);
+            presenter.Bind(ContentPresenter.ContentTemplateProperty, new TemplateBinding(ComboBox.SelectionBoxItemTemplateProperty), BindingPriority.Template);
+            presenter.Bind(Layoutable.MarginProperty, new TemplateBinding(TemplatedControl.PaddingProperty), BindingPriority.Template);
             presenter.VerticalAlignment = VerticalAlignment.Center;
             presenter.HorizontalAlignment = HorizontalAlignment.Left;
-            presenter.Bind(ContentPresenter.ForegroundProperty, new TemplateBinding(TemplatedControl.ForegroundProperty));
+            presenter.Bind(ContentPresenter.ForegroundProperty, new TemplateBinding(TemplatedControl.ForegroundProperty), BindingPriority.Template);
 
             // The chevron is 8 by 5 units, unscaled inside a 16 by 16 box.
             var arrow = new Avalonia.Controls.Shapes.Path
@@ -221,7 +243,7 @@ public partial class App : Application
             root.Children.Add(popup);
             scope.Register("PART_Popup", popup);
             popup.Placement = PlacementMode.Bottom;
-            popup.Bind(Popup.IsOpenProperty, new TemplateBinding(ComboBox.IsDropDownOpenProperty) { Mode = BindingMode.TwoWay });
+            popup.Bind(Popup.IsOpenProperty, new TemplateBinding(ComboBox.IsDropDownOpenProperty) { Mode = BindingMode.TwoWay }, BindingPriority.Template);
             // Tracks the ComboBox's laid-out width so the list is exactly as wide as the selector.
             popup.Bind(Layoutable.WidthProperty, new Binding("Bounds.Width")
             {

@@ -1,0 +1,73 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
+using DiskCleaner.Models;
+using DiskCleaner.Services;
+using DiskCleaner.ViewModels;
+using DiskCleaner.Views;
+using Xunit;
+
+namespace DiskCleaner.Tests;
+
+public class WindowTests
+{
+    private static MainWindow OpenMainWindow()
+    {
+        var window = new MainWindow { DataContext = new MainViewModel() };
+        window.Show();
+        return window;
+    }
+
+    private static T Page<T>(Window window) where T : Control =>
+        window.GetVisualDescendants().OfType<T>().Single();
+
+    [AvaloniaFact]
+    public void OpensOnDashboardAndSidebarSwitchesPages()
+    {
+        var window = OpenMainWindow();
+        Assert.NotNull(Page<DashboardPage>(window));
+
+        window.FindControl<RadioButton>("NavScan")!.IsChecked = true;
+        Assert.NotNull(Page<ScanPage>(window));
+        Assert.IsType<ScanViewModel>(((MainViewModel)window.DataContext!).CurrentPage);
+
+        window.FindControl<RadioButton>("NavSettings")!.IsChecked = true;
+        Assert.NotNull(Page<SettingsPage>(window));
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.Equal(3, Page<SettingsPage>(window).GetVisualDescendants().OfType<Image>().Count(i => i.Source is not null));
+    }
+
+    [AvaloniaFact]
+    public void DashboardShowsSystemDriveAndCleanCount()
+    {
+        var window = OpenMainWindow();
+        var vm = (MainViewModel)window.DataContext!;
+        vm.SettingsStore.RecordClean(5_000_000, TimeSpan.FromSeconds(1));
+        vm.Dashboard.OnCleanRecorded();
+
+        var page = Page<DashboardPage>(window);
+        Assert.Equal(vm.Drives.Single(d => d.Name == "/").FreeText, page.FindControl<TextBlock>("SystemFreeText")!.Text);
+        Assert.Equal(vm.SettingsStore.TotalCleanCount.ToString(), page.FindControl<TextBlock>("CleanCount")!.Text);
+    }
+
+    [AvaloniaFact]
+    public void ConfirmNeedsTheTickAndTheStrongTickForIrreversibleItems()
+    {
+        var safe = CleanCategories.All.First(c => !c.NeedsStrongConfirm);
+        var trash = CleanCategories.All.Single(c => c.Id == "recyclebin");
+
+        var plain = new ConfirmCleanDialog([safe], true);
+        var confirm = plain.FindControl<Button>("ConfirmBtn")!;
+        Assert.False(confirm.IsEnabled);
+        plain.FindControl<CheckBox>("ConfirmCheck")!.IsChecked = true;
+        Assert.True(confirm.IsEnabled);
+
+        var strong = new ConfirmCleanDialog([safe, trash], true);
+        confirm = strong.FindControl<Button>("ConfirmBtn")!;
+        strong.FindControl<CheckBox>("ConfirmCheck")!.IsChecked = true;
+        Assert.False(confirm.IsEnabled);
+        strong.FindControl<CheckBox>("StrongConfirmCheck")!.IsChecked = true;
+        Assert.True(confirm.IsEnabled);
+    }
+}
