@@ -66,18 +66,23 @@ internal static class NativeMethods
                     UseShellExecute = false,
                     RedirectStandardError = true
                 };
-                // The arguments are passed as pkexec env DISPLAY=... XAUTHORITY=... exePath
-                // [argument], so the variables are set inside the root process after pkexec has
-                // reset the environment.
+                // The arguments are passed as pkexec env DISPLAY=... XAUTHORITY=... /bin/sh -c
+                // '"$0" "$@" &' exePath [argument], so the variables are set inside the root
+                // process after pkexec has reset the environment.
                 psi.ArgumentList.Add("env");
                 string? display = Environment.GetEnvironmentVariable("DISPLAY");
                 if (!string.IsNullOrEmpty(display)) psi.ArgumentList.Add("DISPLAY=" + display);
                 string? xauth = Environment.GetEnvironmentVariable("XAUTHORITY");
                 if (!string.IsNullOrEmpty(xauth)) psi.ArgumentList.Add("XAUTHORITY=" + xauth);
+                // sh backgrounds the program with its output sent to /dev/null, so pkexec returns
+                // as soon as authorization succeeds, as osascript does on macOS.
+                psi.ArgumentList.Add("/bin/sh");
+                psi.ArgumentList.Add("-c");
+                psi.ArgumentList.Add("\"$0\" \"$@\" > /dev/null 2>&1 &");
                 psi.ArgumentList.Add(exePath);
                 if (!string.IsNullOrEmpty(argument)) psi.ArgumentList.Add(argument);
-                // This waits for the elevated instance itself, so true means the relaunched
-                // program ran and exited with code 0, not merely that authorization was granted.
+                // True means authorization was granted and the elevated instance was started; it
+                // is not awaited.
                 using var pr = Process.Start(psi);
                 if (pr is null) return false;
                 const int timeoutMs = 120000;
