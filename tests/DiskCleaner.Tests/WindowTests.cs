@@ -1,6 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using DiskCleaner.Models;
 using DiskCleaner.Services;
@@ -34,7 +34,7 @@ public class WindowTests
 
         window.FindControl<RadioButton>("NavSettings")!.IsChecked = true;
         Assert.NotNull(Page<SettingsPage>(window));
-        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Dispatcher.UIThread.RunJobs();
         Assert.Equal(3, Page<SettingsPage>(window).GetVisualDescendants().OfType<Image>().Count(i => i.Source is not null));
     }
 
@@ -69,5 +69,38 @@ public class WindowTests
         Assert.False(confirm.IsEnabled);
         strong.FindControl<CheckBox>("StrongConfirmCheck")!.IsChecked = true;
         Assert.True(confirm.IsEnabled);
+    }
+
+    [AvaloniaFact]
+    public async Task CleanAsksTheConfirmDialogAndCancelKeepsFiles()
+    {
+        var window = OpenMainWindow();
+        var scan = ((MainViewModel)window.DataContext!).Scan;
+        string file = Sandbox.WriteFile(Path.Combine(Sandbox.Temp, "dialog-job", "f.tmp"), 100);
+        scan.ScanCommand.Execute(null);
+        while (scan.IsScanning) await Task.Delay(50);
+        foreach (var c in scan.Categories) c.IsSelected = c.Model.Id == "temp.user";
+
+        scan.CleanCommand.Execute(null);
+        var dialog = Assert.IsType<ConfirmCleanDialog>(Assert.Single(window.OwnedWindows));
+        dialog.Close(false);
+        await Task.Delay(50);
+
+        Assert.True(File.Exists(file));
+        Assert.False(scan.IsScanning);
+    }
+
+    [AvaloniaFact]
+    public void BigFolderViewButtonOpensItsPath()
+    {
+        var window = OpenMainWindow();
+        var scan = ((MainViewModel)window.DataContext!).Scan;
+        scan.BigDirs.Add(new BigDirItem { Path = Sandbox.Home, SizeBytes = 1, Depth = 1 });
+        window.FindControl<RadioButton>("NavScan")!.IsChecked = true;
+        Dispatcher.UIThread.RunJobs();
+
+        var view = Page<ScanPage>(window).GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "查看");
+        Assert.Same(scan.OpenPathCommand, view.Command);
+        Assert.Equal(Sandbox.Home, view.CommandParameter);
     }
 }
