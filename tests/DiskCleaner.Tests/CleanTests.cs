@@ -83,6 +83,6 @@ public class CleanTests
         Assert.True(Directory.Exists(thumbnails));
         Assert.DoesNotContain(Directory.EnumerateFileSystemEntries(TrashFiles), e => e.Contains("large"));
         Assert.True(File.Exists(kept));
-        Assert.Contains(report.Failures, f => f.Contains("目标未在白名单登记"));
+        Assert.Contains(report.Failures, f => f.StartsWith(outside));   // refused by PathGuard
     }
 }
