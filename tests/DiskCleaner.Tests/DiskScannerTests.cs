@@ -102,7 +102,8 @@ public class DiskScannerTests
         await RunScan(scan);
         var cache = scan.BigDirs.Single(d => d.Path == Path.Combine(Sandbox.Home, ".cache"));
         Assert.True(cache.DeltaBytes >= 2_000_000);
-        Assert.Equal(2, main.SettingsStore.ScanHistory.Count(s => s.Drive == "/"));
+        var saved = AppSettings.Load().FindPreviousScan("/", DateTime.Now.AddSeconds(1));
+        Assert.Equal(cache.SizeBytes, saved!.Dirs.Single(d => d.Path == cache.Path).SizeBytes);
     }
 
     private static async Task RunScan(ScanViewModel scan)
