@@ -22,6 +22,7 @@ internal static class Sandbox
         Root = Directory.CreateTempSubdirectory("diskcleaner-tests-").FullName;
         Directory.CreateDirectory(Temp);
         Directory.CreateDirectory(Home);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Root, recursive: true); } catch { } };
         Environment.SetEnvironmentVariable("HOME", Home);
         Environment.SetEnvironmentVariable("TMPDIR", Temp);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Config);
