@@ -90,6 +90,8 @@ namespace DiskCleaner.ViewModels
             // Settings must be loaded before the pages are built, because each page keeps this
             // instance.
             _settings = DiskCleaner.Services.AppSettings.Load();
+            // The dashboard and scan pages keep this command, so it must exist before they are built.
+            AdminCommand = new RelayCommand(OnAdminAction);
 
             Dashboard = new DashboardViewModel(this, _settings);
             Scan = new ScanViewModel(this, _settings);
@@ -98,7 +100,6 @@ namespace DiskCleaner.ViewModels
             GoDashboardCommand = new RelayCommand(() => NavigateTo(Dashboard));
             GoScanCommand = new RelayCommand(() => NavigateTo(Scan));
             GoSettingsCommand = new RelayCommand(() => NavigateTo(Settings));
-            AdminCommand = new RelayCommand(OnAdminAction);
 
             // The drives have to be loaded before the default drive is chosen below. ReloadDrives
             // also notifies both pages, so they must already exist.

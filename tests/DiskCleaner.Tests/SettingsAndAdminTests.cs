@@ -41,13 +41,15 @@ public class SettingsAndAdminTests
     }
 
     [Fact]
-    public void AdminButtonSaysAlreadyAdminWhenRoot()
+    public void AdminButtonsSayAlreadyAdminWhenRoot()
     {
+        var main = new MainViewModel();
+        Assert.Same(main.AdminCommand, main.Dashboard.AdminCommand);
+        Assert.Same(main.AdminCommand, main.Scan.AdminCommand);
         // Not root, the button would start pkexec; these tests leave that to a person.
         if (!NativeMethods.IsAdministrator()) return;
-        var main = new MainViewModel();
 
-        main.AdminCommand.Execute(null);
+        main.Dashboard.AdminCommand.Execute(null);
 
         Assert.Equal("当前已以管理员权限运行，系统级项目可直接清理。", main.StatusText);
     }
