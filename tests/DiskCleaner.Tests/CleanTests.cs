@@ -13,8 +13,7 @@ public class CleanTests
     private static async Task<(CleanReport? Report, IReadOnlyList<CleanCategory> Confirmed)> ScanAndClean(MainViewModel main, params string[] ids)
     {
         var scan = main.Scan;
-        scan.ScanCommand.Execute(null);
-        while (scan.IsScanning) await Task.Delay(50);
+        await DiskScannerTests.RunScan(scan);
         foreach (var c in scan.Categories) c.IsSelected = ids.Contains(c.Model.Id);
 
         IReadOnlyList<CleanCategory> confirmed = [];

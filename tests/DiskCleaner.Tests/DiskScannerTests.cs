@@ -106,10 +106,11 @@ public class DiskScannerTests
         Assert.Equal(cache.SizeBytes, saved!.Dirs.Single(d => d.Path == cache.Path).SizeBytes);
     }
 
-    private static async Task RunScan(ScanViewModel scan)
+    /// <summary>Runs the scan page's scan command as its button does and waits for it to finish.</summary>
+    internal static async Task RunScan(ScanViewModel scan)
     {
         scan.ScanCommand.Execute(null);
-        while (scan.IsScanning) await Task.Delay(100);
+        while (scan.IsScanning) await Task.Delay(50);
     }
 
     /// <summary>Reports synchronously, unlike Progress&lt;T&gt;, so the list is complete when the scan returns.</summary>

@@ -77,8 +77,7 @@ public class WindowTests
         var window = OpenMainWindow();
         var scan = ((MainViewModel)window.DataContext!).Scan;
         string file = Sandbox.WriteFile(Path.Combine(Sandbox.Temp, "dialog-job", "f.tmp"), 100);
-        scan.ScanCommand.Execute(null);
-        while (scan.IsScanning) await Task.Delay(50);
+        await DiskScannerTests.RunScan(scan);
         foreach (var c in scan.Categories) c.IsSelected = c.Model.Id == "temp.user";
 
         scan.CleanCommand.Execute(null);
