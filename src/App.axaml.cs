@@ -183,7 +183,12 @@ public partial class App : Application
         {
             var root = new Grid();
 
-            var toggle = new ToggleButton { Name = "toggle" };
+            var toggle = new ToggleButton
+            {
+                Name = "toggle",
+                HorizontalAlignment = HorizontalAlignment.Stretch,
+                VerticalAlignment = VerticalAlignment.Stretch,
+            };
             root.Children.Add(toggle);
             scope.Register("toggle", toggle);
             // Two-way, like the popup's binding, so closing the popup by clicking outside also

@@ -1,4 +1,5 @@
 using System.IO;
+using System.IO.Enumeration;
 using DiskCleaner.Models;
 
 namespace DiskCleaner.Services;
@@ -120,21 +121,29 @@ public sealed class DiskScanner
             ct.ThrowIfCancellationRequested();
             if (mountPoints.Contains(dir.FullName.TrimEnd('/', '\\'))) continue;
             progress?.Report($"正在分析: {dir.FullName}");
-            items.Add(new BigDirItem { Path = dir.FullName, SizeBytes = Measure(dir.FullName, ct).Bytes, Depth = 1 });
+            items.Add(new BigDirItem { Path = dir.FullName, SizeBytes = Measure(dir.FullName, ct, mountPoints).Bytes, Depth = 1 });
         }
         return items.OrderByDescending(i => i.SizeBytes).ToList();
     }
 
-    /// <summary>统计一个文件或目录（递归）的字节数与文件数；不存在时为 0。</summary>
-    private static (long Bytes, long Files) Measure(string path, CancellationToken ct)
+    /// <summary>
+    /// 统计一个文件或目录（递归）的字节数与文件数；不存在时为 0。
+    /// Folders listed in <paramref name="skipDirs"/> (other mount points) are not walked.
+    /// </summary>
+    private static (long Bytes, long Files) Measure(string path, CancellationToken ct, IReadOnlySet<string>? skipDirs = null)
     {
         if (File.Exists(path)) return (new FileInfo(path).Length, 1);
         if (!Directory.Exists(path)) return (0, 0);
         long bytes = 0, files = 0;
-        foreach (var file in new DirectoryInfo(path).EnumerateFiles("*", WalkOptions))
+        var lengths = new FileSystemEnumerable<long>(path, (ref FileSystemEntry e) => e.Length, WalkOptions)
+        {
+            ShouldIncludePredicate = (ref FileSystemEntry e) => !e.IsDirectory,
+            ShouldRecursePredicate = (ref FileSystemEntry e) => skipDirs is null || !skipDirs.Contains(e.ToFullPath()),
+        };
+        foreach (long length in lengths)
         {
             ct.ThrowIfCancellationRequested();
-            bytes += file.Length;
+            bytes += length;
             files++;
         }
         return (bytes, files);

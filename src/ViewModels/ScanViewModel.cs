@@ -177,10 +177,11 @@ public sealed class ScanViewModel : ViewModelBase
 
             await _scanner.ScanCategoriesAsync(all, progress, ct);
 
-            // Fallback when no drive is selected; GetFullPath then GetPathRoot turns "C:" into
-            // "C:\" and any path into its root.
+            // Fallback when no drive is selected. On Windows, GetFullPath then GetPathRoot turns
+            // "C:" into "C:\"; elsewhere a drive's name is its mount point, which is the root itself.
             var defaultDrive = System.OperatingSystem.IsWindows() ? "C:" : "/";
-            string driveRoot = System.IO.Path.GetPathRoot(System.IO.Path.GetFullPath(SelectedDrive?.Name ?? defaultDrive))
+            string driveRoot = !System.OperatingSystem.IsWindows() ? SelectedDrive?.Name ?? defaultDrive
+                               : System.IO.Path.GetPathRoot(System.IO.Path.GetFullPath(SelectedDrive?.Name ?? defaultDrive))
                                ?? (System.OperatingSystem.IsWindows() ? "C:\\" : "/");
             var collected = new List<BigDirItem>();
             foreach (var d in await _scanner.AnalyzeTopDirsAsync(driveRoot, progress, ct))

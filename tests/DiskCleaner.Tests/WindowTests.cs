@@ -1,5 +1,8 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using DiskCleaner.Models;
@@ -101,5 +104,40 @@ public class WindowTests
         var view = Page<ScanPage>(window).GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "查看");
         Assert.Same(scan.OpenPathCommand, view.Command);
         Assert.Equal(Sandbox.Home, view.CommandParameter);
+    }
+
+    [AvaloniaFact]
+    public async Task DriveChosenInTheSelectorIsTheOneAnalysed()
+    {
+        var window = OpenMainWindow();
+        var vm = (MainViewModel)window.DataContext!;
+        string data = Path.Combine(Sandbox.Root, "data2");
+        Sandbox.WriteFile(Path.Combine(data, "small", "a.bin"), 1000);
+        Sandbox.WriteFile(Path.Combine(data, "large", "b.bin"), 5000);
+        vm.Drives.Add(new DiskInfo { Name = data, Label = "", FileSystem = "ext4", DriveType = "Fixed", TotalBytes = 1, FreeBytes = 0, UsedBytes = 1 });
+        vm.Scan.OnDrivesChanged();
+        window.FindControl<RadioButton>("NavScan")!.IsChecked = true;
+        Dispatcher.UIThread.RunJobs();
+
+        var combo = Page<ScanPage>(window).GetVisualDescendants().OfType<ComboBox>().Single();
+        Click(window, combo);
+        Assert.True(combo.IsDropDownOpen);
+        var item = combo.GetRealizedContainers().OfType<ComboBoxItem>().Single(i => i.DataContext is DiskInfo { Name: var n } && n == data);
+        Click((TopLevel)item.GetVisualRoot()!, item);
+        Assert.Equal(data, vm.Scan.SelectedDrive?.Name);
+        Assert.False(combo.IsDropDownOpen);
+
+        await DiskScannerTests.RunScan(vm.Scan);
+        Assert.Equal([Path.Combine(data, "large"), Path.Combine(data, "small")],
+            vm.Scan.BigDirs.Select(d => d.Path).Where(p => !p.StartsWith(Sandbox.Home)));
+    }
+
+    /// <summary>Presses and releases the left mouse button over the middle of a control.</summary>
+    private static void Click(TopLevel top, Control control)
+    {
+        var point = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), top)!.Value;
+        top.MouseDown(point, MouseButton.Left);
+        top.MouseUp(point, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
     }
 }
