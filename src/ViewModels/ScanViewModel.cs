@@ -182,7 +182,7 @@ public sealed class ScanViewModel : ViewModelBase
             var defaultDrive = System.OperatingSystem.IsWindows() ? "C:" : "/";
             string driveRoot = !System.OperatingSystem.IsWindows() ? SelectedDrive?.Name ?? defaultDrive
                                : System.IO.Path.GetPathRoot(System.IO.Path.GetFullPath(SelectedDrive?.Name ?? defaultDrive))
-                               ?? (System.OperatingSystem.IsWindows() ? "C:\\" : "/");
+                               ?? "C:\\";
             var collected = new List<BigDirItem>();
             foreach (var d in await _scanner.AnalyzeTopDirsAsync(driveRoot, progress, ct))
             {
