@@ -13,9 +13,9 @@ public sealed class PercentToWidthConverter : IValueConverter
     public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
     {
         if (value is not double percent) return 0.0;
-        // The parameter is parsed with the current culture; a missing or unparsable parameter
-        // gives a multiplier of 1. Example: 45% × 2 = 90.
-        double total = double.TryParse(parameter?.ToString(), out double p) ? p : 1.0;
+        // The parameter is parsed with the invariant culture, as XAML writes it; a missing or
+        // unparsable parameter gives a multiplier of 1. Example: 45% × 2 = 90.
+        double total = double.TryParse(parameter?.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out double p) ? p : 1.0;
         // The percentage is clamped to 0..100 before scaling, so the width never exceeds 100 × the
         // multiplier.
         return Math.Max(0, Math.Min(100, percent)) * total;
@@ -30,9 +30,8 @@ public sealed class PercentToStarConverter : IValueConverter
     {
         double percent = value is double d ? d : 0.0;
         double safe = Math.Max(0, Math.Min(100, percent));
-        // Formatting follows the current culture; where it uses a comma decimal separator, the
-        // GridLength string may not parse.
-        return GridLength.Parse($"{safe:0.###}*");
+        // Formatted with the invariant culture, so the GridLength string parses under any culture.
+        return GridLength.Parse(string.Create(CultureInfo.InvariantCulture, $"{safe:0.###}*"));
     }
     public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) => throw new NotSupportedException();
 }

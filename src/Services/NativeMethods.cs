@@ -182,9 +182,9 @@ internal static class NativeMethods
                 psi.ArgumentList.Add("-u");
                 using var pr = Process.Start(psi);
                 if (pr is null) return false;
-                // Standard output is read to the end before WaitForExit so a full pipe cannot
-                // block the child while this side waits for it.
-                string uid = pr.StandardOutput.ReadToEnd().Trim();
+                // Standard output is read in the background while WaitForExit runs, so a full pipe
+                // cannot block the child and a dialog left unanswered still meets the timeout.
+                var uid = pr.StandardOutput.ReadToEndAsync();
                 const int timeoutMs = 60000;
                 if (!pr.WaitForExit(timeoutMs))
                 {
@@ -193,7 +193,7 @@ internal static class NativeMethods
                 }
                 // The check is the printed uid, not the exit code: only an output of exactly "0"
                 // counts as root.
-                return uid == "0";
+                return uid.Result.Trim() == "0";
             }
             else
             {
@@ -206,15 +206,15 @@ internal static class NativeMethods
                         ArgumentList = { "-e", "do shell script \"id -u\" with administrator privileges" }
                     });
                 if (pr is null) return false;
-                // As on Linux, output is drained before waiting to avoid a pipe deadlock.
-                string uid = pr.StandardOutput.ReadToEnd().Trim();
+                // As on Linux, output is drained while waiting, so the timeout applies.
+                var uid = pr.StandardOutput.ReadToEndAsync();
                 const int timeoutMs = 60000;
                 if (!pr.WaitForExit(timeoutMs))
                 {
                     try { pr.Kill(entireProcessTree: true); } catch { }
                     return false;
                 }
-                return uid == "0";
+                return uid.Result.Trim() == "0";
             }
         }
         catch

@@ -161,9 +161,10 @@ public sealed class ScanViewModel : ViewModelBase
 
     private async Task ScanAsync()
     {
-        // Any running scan or clean is cancelled before the token source is replaced, so only the
-        // newest operation keeps a live token.
+        // Any running scan or clean is cancelled and its token source disposed before it is
+        // replaced, so only the newest operation keeps a live token.
         _cts?.Cancel();
+        _cts?.Dispose();
         _cts = new CancellationTokenSource();
         var ct = _cts.Token;
         IsScanning = true;
@@ -231,6 +232,9 @@ public sealed class ScanViewModel : ViewModelBase
         finally
         {
             IsScanning = false;
+            // The token source is disposed once its own operation ends, unless a newer one has
+            // taken its place.
+            if (_cts?.Token == ct) { _cts.Dispose(); _cts = null; }
         }
     }
 
@@ -251,6 +255,7 @@ public sealed class ScanViewModel : ViewModelBase
         if (!ok) return;
 
         _cts?.Cancel();
+        _cts?.Dispose();
         _cts = new CancellationTokenSource();
         var ct = _cts.Token;
         // IsScanning doubles as the busy flag during cleaning, disabling scan and clean and
@@ -283,6 +288,9 @@ public sealed class ScanViewModel : ViewModelBase
         finally
         {
             IsScanning = false;
+            // The token source is disposed once its own operation ends, unless a newer one has
+            // taken its place.
+            if (_cts?.Token == ct) { _cts.Dispose(); _cts = null; }
         }
     }
 

@@ -33,8 +33,9 @@ public partial class ScanPage : UserControl
         if (_vm != null)
         {
             // The handler is detached from the old view model first, so it no longer drives this
-            // view.
+            // view, and its animation stops; a new view model that is scanning restarts it below.
             _vm.PropertyChanged -= OnVmPropertyChanged;
+            StopAnimation();
         }
 
         _vm = DataContext as ScanViewModel;

@@ -3,12 +3,16 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using DiskCleaner.Controls;
+using DiskCleaner.Converters;
 using DiskCleaner.Models;
 using DiskCleaner.Services;
 using DiskCleaner.ViewModels;
 using DiskCleaner.Views;
+using System.Globalization;
 using Xunit;
 
 namespace DiskCleaner.Tests;
@@ -130,6 +134,38 @@ public class WindowTests
         await DiskScannerTests.RunScan(vm.Scan);
         Assert.Equal([Path.Combine(data, "large"), Path.Combine(data, "small")],
             vm.Scan.BigDirs.Select(d => d.Path).Where(p => !p.StartsWith(Sandbox.Home)));
+    }
+
+    [AvaloniaFact]
+    public async Task IndeterminateBarStopsWhenRemovedAndRestartsWhenBack()
+    {
+        var bar = new ScrollingProgressBar { IsIndeterminate = true, Width = 300 };
+        var window = new Window { Content = bar };
+        window.Show();
+        var transform = (TranslateTransform)bar.GetVisualDescendants().OfType<Border>().Single(b => b.Name == "PART_ScrollBlock").RenderTransform!;
+        await Task.Delay(100);
+        Assert.NotEqual(0, transform.X);
+
+        window.Content = null;
+        await Task.Delay(100);
+        Assert.Equal(0, transform.X);
+
+        window.Content = bar;
+        await Task.Delay(100);
+        Assert.NotEqual(0, transform.X);
+    }
+
+    [Fact]
+    public void StarWidthIsTheSameUnderACommaCulture()
+    {
+        var saved = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal(new GridLength(30.23, GridUnitType.Star),
+                new PercentToStarConverter().Convert(30.23, typeof(GridLength), null, CultureInfo.CurrentCulture));
+        }
+        finally { CultureInfo.CurrentCulture = saved; }
     }
 
     /// <summary>Presses and releases the left mouse button over the middle of a control.</summary>
