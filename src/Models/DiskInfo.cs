@@ -24,9 +24,8 @@ public sealed class DiskInfo
     /// </summary>
     public double FreePercent => Math.Round(100.0 - UsedPercent, 1);
     /// <summary>是否系统盘（用于高亮标记）。</summary>
-    public bool IsSystemDrive => OperatingSystem.IsMacOS()
+    public bool IsSystemDrive => OperatingSystem.IsMacOS() || OperatingSystem.IsLinux()
         ? Name == "/"
-        : OperatingSystem.IsLinux() ? Name == "/"
         : string.Equals(Path.GetPathRoot(Environment.SystemDirectory), Name + "\\", StringComparison.OrdinalIgnoreCase);
     /// <summary>主标题：根目录 "/" 特殊显示为本地磁盘。</summary>
     public string DisplayTitle => Name == "/" ? "/ · 本地磁盘" : Name + " · " + DriveType;
