@@ -2,6 +2,8 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.IO;
+using DiskCleaner.Models;
+using DiskCleaner.Services;
 
 namespace DiskCleaner.ViewModels
 {
@@ -11,9 +13,9 @@ namespace DiskCleaner.ViewModels
     /// </summary>
     public sealed class MainViewModel : ViewModelBase
     {
-        private readonly DiskCleaner.Services.AppSettings _settings;
+        private readonly AppSettings _settings;
 
-        public ObservableCollection<DiskCleaner.Models.DiskInfo> Drives { get; } = new();
+        public ObservableCollection<DiskInfo> Drives { get; } = new();
 
         // Pages
         public DashboardViewModel Dashboard { get; }
@@ -37,7 +39,7 @@ namespace DiskCleaner.ViewModels
         /// Asks the OS on every read, and no change notification is raised for the badge or prompt
         /// properties that depend on it.
         /// </summary>
-        public bool IsAdmin => DiskCleaner.Services.NativeMethods.IsAdministrator();
+        public bool IsAdmin => NativeMethods.IsAdministrator();
 
         public string AdminBadgeText => IsAdmin ? "管理员模式" : "普通模式";
         public string AdminBadgeBrush => IsAdmin ? "#22B573" : "#F5A623";
@@ -89,7 +91,7 @@ namespace DiskCleaner.ViewModels
         {
             // Settings must be loaded before the pages are built, because each page keeps this
             // instance.
-            _settings = DiskCleaner.Services.AppSettings.Load();
+            _settings = AppSettings.Load();
             // The dashboard and scan pages keep this command, so it must exist before they are built.
             AdminCommand = new RelayCommand(OnAdminAction);
 
@@ -154,8 +156,8 @@ namespace DiskCleaner.ViewModels
                 // The native values are used only when the total is positive and the free value is
                 // non-negative; otherwise the DriveInfo numbers stay in place. Purgeable stays 0
                 // except on macOS.
-                if (System.OperatingSystem.IsMacOS() &&
-                    DiskCleaner.Services.NativeMethods.GetVolumeCapacityInfo(d.Name, out long rt, out long ra, out long rp) &&
+                if (OperatingSystem.IsMacOS() &&
+                    NativeMethods.GetVolumeCapacityInfo(d.Name, out long rt, out long ra, out long rp) &&
                     rt > 0 && ra >= 0)
                 {
                     total = rt; free = ra; purgeable = rp;
@@ -163,7 +165,7 @@ namespace DiskCleaner.ViewModels
 
                 // The trailing backslash is trimmed from the name, and used bytes are clamped at 0
                 // in case free exceeds total.
-                Drives.Add(new DiskCleaner.Models.DiskInfo
+                Drives.Add(new DiskInfo
                 {
                     Name = d.Name.TrimEnd('\\'),
                     Label = string.IsNullOrEmpty(d.VolumeLabel) ? "未命名" : d.VolumeLabel,
@@ -174,7 +176,7 @@ namespace DiskCleaner.ViewModels
                     UsedBytes = Math.Max(0, total - free),
                     PurgeableBytes = purgeable,
                 });
-                DiskCleaner.Services.NativeMethods.LogDiagnostics($"卷 {d.Name} free={free} total={total} isSystem={System.OperatingSystem.IsMacOS() && string.Equals(Path.GetPathRoot(System.Environment.SystemDirectory), d.Name.TrimEnd('\\'), StringComparison.Ordinal)}");
+                NativeMethods.LogDiagnostics($"卷 {d.Name} free={free} total={total} isSystem={OperatingSystem.IsMacOS() && string.Equals(Path.GetPathRoot(Environment.SystemDirectory), d.Name.TrimEnd('\\'), StringComparison.Ordinal)}");
             }
 #pragma warning restore CA1416
             // The pages are notified only after the whole list is rebuilt.
@@ -195,7 +197,7 @@ namespace DiskCleaner.ViewModels
             {
                 // A false result means the elevated copy did not start, so this instance keeps
                 // running.
-                var started = DiskCleaner.Services.NativeMethods.RelaunchAsAdministrator(null);
+                var started = NativeMethods.RelaunchAsAdministrator(null);
                 if (!started)
                 {
                     StatusText = "提权请求未完成（可能已取消），系统级项目将被跳过。";
@@ -217,6 +219,6 @@ namespace DiskCleaner.ViewModels
             }
         }
 
-        public DiskCleaner.Services.AppSettings SettingsStore => _settings;
+        public AppSettings SettingsStore => _settings;
     }
 }

@@ -180,9 +180,9 @@ public sealed class ScanViewModel : ViewModelBase
 
             // Fallback when no drive is selected. On Windows, GetFullPath then GetPathRoot turns
             // "C:" into "C:\"; elsewhere a drive's name is its mount point, which is the root itself.
-            var defaultDrive = System.OperatingSystem.IsWindows() ? "C:" : "/";
-            string driveRoot = !System.OperatingSystem.IsWindows() ? SelectedDrive?.Name ?? defaultDrive
-                               : System.IO.Path.GetPathRoot(System.IO.Path.GetFullPath(SelectedDrive?.Name ?? defaultDrive))
+            var defaultDrive = OperatingSystem.IsWindows() ? "C:" : "/";
+            string driveRoot = !OperatingSystem.IsWindows() ? SelectedDrive?.Name ?? defaultDrive
+                               : Path.GetPathRoot(Path.GetFullPath(SelectedDrive?.Name ?? defaultDrive))
                                ?? "C:\\";
             var collected = new List<BigDirItem>();
             foreach (var d in await _scanner.AnalyzeTopDirsAsync(driveRoot, progress, ct))
