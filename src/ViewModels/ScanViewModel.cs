@@ -195,8 +195,8 @@ public sealed class ScanViewModel : ViewModelBase
             {
                 // The user profile pass runs only when some detected drive is marked as the system
                 // drive, regardless of which drive is selected.
-                bool analyzeCDrive = _main.Drives.Any(d => d.IsSystemDrive);
-                if (analyzeCDrive)
+                bool hasSystemDrive = _main.Drives.Any(d => d.IsSystemDrive);
+                if (hasSystemDrive)
                 {
                     foreach (var d in await _scanner.AnalyzeUserProfileAsync(progress, ct))
                     {
