@@ -78,10 +78,7 @@ public sealed class CleanerService
         try
         {
             if (File.Exists(resolved))
-            {
-                var result = TryDeleteFile(resolved, toRecycleBin) ? (1, 0) : (0, 1);
-                return (result.Item1, result.Item2);
-            }
+                return TryDeleteFile(resolved, toRecycleBin) ? (1, 0) : (0, 1);
 
             if (!Directory.Exists(resolved)) return (0, 0);
 

@@ -559,7 +559,7 @@ internal static class NativeMethods
         // first '(' is dropped, so the human-readable "(12.3 GB)" is never parsed.
         string rest = output[(idx + key.Length)..];
         int paren = rest.IndexOf('(');
-        string numPart = (paren >= 0 ? rest[..paren] : rest);
+        string numPart = paren >= 0 ? rest[..paren] : rest;
         foreach (string tok in numPart.Split(new[] { ' ', '\t', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries))
         {
             // The first token that parses as a long wins; a line with no number before '('
@@ -580,8 +580,7 @@ internal static class NativeMethods
         if (nsKey == nint.Zero) return 0;
         nint keysArr = MsgSend_1Ptr(ObjCGetClass("NSArray"), SelRegister("arrayWithObject:"), nsKey);
         if (keysArr == nint.Zero) return 0;
-        nint errPtr = nint.Zero;
-        nint dict = MsgSend_2Ptr(url, SelRegister("resourceValuesForKeys:error:"), keysArr, errPtr);
+        nint dict = MsgSend_2Ptr(url, SelRegister("resourceValuesForKeys:error:"), keysArr, nint.Zero);
         if (dict == nint.Zero) return 0;
         nint val = MsgSend_1Ptr(dict, SelRegister("objectForKey:"), nsKey);
         if (val == nint.Zero) return 0;
