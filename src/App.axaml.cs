@@ -1,12 +1,8 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
-using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
@@ -14,7 +10,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
-using Avalonia.Threading;
 
 using DiskCleaner.ViewModels;
 using DiskCleaner.Views;
@@ -83,7 +78,7 @@ public partial class App : Application
         Border bd = new Border
         {
             Name = "Bd",
-            Background = new ImmutableSolidColorBrush(0x00FFFFFF),
+            Background = TransparentWhite,
             CornerRadius = new CornerRadius(6)
         };
         scope.Register("Bd", bd);
