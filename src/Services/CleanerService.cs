@@ -25,9 +25,9 @@ public sealed class CleanerService
             if (category.Id == "recyclebin")
             {
                 progress?.Report("正在清空回收站…");
-                int hr = NativeMethods.EmptyRecycleBin(null);
-                if (hr != 0)
-                    report.Failures.Add($"回收站清空失败(错误码 {hr})");
+                int errorCode = NativeMethods.EmptyRecycleBin(null);
+                if (errorCode != 0)
+                    report.Failures.Add($"回收站清空失败(错误码 {errorCode})");
                 else
                     report.DeletedCount++;
                 continue;
