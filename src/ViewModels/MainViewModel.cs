@@ -176,7 +176,7 @@ namespace DiskCleaner.ViewModels
                     UsedBytes = Math.Max(0, total - free),
                     PurgeableBytes = purgeable,
                 });
-                NativeMethods.LogDiagnostics($"卷 {d.Name} free={free} total={total} isSystem={OperatingSystem.IsMacOS() && string.Equals(Path.GetPathRoot(Environment.SystemDirectory), d.Name.TrimEnd('\\'), StringComparison.Ordinal)}");
+                NativeMethods.LogDiagnostics($"卷 {d.Name} free={free} total={total} isSystem={Drives[^1].IsSystemDrive}");
             }
 #pragma warning restore CA1416
             // The pages are notified only after the whole list is rebuilt.
